@@ -1,0 +1,411 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+using System.Text.RegularExpressions;
+
+namespace KSM_Practice_Chart_Maker
+{
+    /// <summary>
+    /// やりこみ用KSHファイル保存ツール
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        public string ChartFile
+        {
+            get { return m_chartFile; }
+            set
+            {
+                if(File.Exists(value))
+                {
+                    m_chartFile = value;
+                }
+            }
+        }
+        public string OutFolder
+        {
+            get { return m_outFolder; }
+            set
+            {
+                if (m_outFolder != value)
+                {
+                    m_outFolder = value;
+                }
+            }
+        }
+        public string ChartTitle
+        {
+            get { return m_chartTitle; }
+            set
+            {
+                if (m_chartTitle != value)
+                {
+                    m_chartTitle = value;
+                }
+            }
+        }
+        public int StartMeasure
+        {
+            get { return m_StartMeasure; }
+            set
+            {
+                if(value != m_StartMeasure)
+                {
+                    m_StartMeasure = value;
+                }
+            }
+        }
+        public int EndMeasure
+        {
+            get { return m_EndMeasure; }
+            set
+            {
+                if(value != m_EndMeasure)
+                {
+                    if(value > m_MaxMeasures)
+                    {
+                        m_EndMeasure = m_MaxMeasures;
+                    }
+                    else
+                    {
+                        m_EndMeasure = value;
+                    }
+                }
+            }
+        }
+        public double PlaybackSpeed
+        {
+            get { return m_playbackSpeed; }
+            set
+            {
+                if(value != m_playbackSpeed)
+                {
+                    m_playbackSpeed = value;
+                }
+            }
+        }
+
+        int m_EndMeasure = 100;
+        int m_StartMeasure = 0;
+        int m_MaxMeasures = 100;
+        double m_playbackSpeed = 100;
+        string m_chartFile = "";
+        string m_chartTitle = "";
+        string m_outFolder = "";
+        string[] m_musicFile;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            this.DataContext = this;
+        }
+
+        //譜面読み込み
+        private void BrowseChart(object sender, RoutedEventArgs e)
+        {
+            var dialog = new System.Windows.Forms.OpenFileDialog();
+            dialog.Filter = "ksh files (*.ksh)|*.ksh";
+            dialog.ShowDialog();
+            if (File.Exists(dialog.FileName))
+            {
+                ChartFile = dialog.FileName;
+                chartFileTextbox.Text = ChartFile;
+
+                var lines = File.ReadAllText(ChartFile);
+
+                //小節数確認
+                try
+                {
+                    m_MaxMeasures = (lines.Split(new[] { System.Environment.NewLine+"--"+ System.Environment.NewLine }, StringSplitOptions.None).Length - 1);
+
+                    using (var sr = new StringReader(lines))
+                    {
+                        string line;
+                        while ((line = sr.ReadLine()) != null)
+                        {
+                            if (line.StartsWith("title="))
+                            {
+                                ChartTitle = line.Substring("title=".Length);
+                                titleText.Text = ChartTitle;
+                                break;
+                            }
+
+                        }
+                    }
+                    if (EndMeasure > m_MaxMeasures)
+                    {
+                        EndMeasure = m_MaxMeasures;
+                        endMeasureText.Text = m_MaxMeasures.ToString();
+                    }
+                }
+                catch
+                {
+                    m_MaxMeasures = 0;
+                    EndMeasure = 0;
+                    endMeasureText.Text = "0";
+                }
+
+            }
+
+        }
+
+        //保存
+        private void ExportChart(object sender, RoutedEventArgs e)
+        {
+            var lines = File.ReadAllText(ChartFile).Split(new[] { System.Environment.NewLine + "--" + System.Environment.NewLine }, StringSplitOptions.None);
+            double currentTempo = 120; //BPM
+            double currentNumerator = 4;
+            double currentDenominator = 4;
+            string jacketFile = "";
+            double startAudioTime = 0;
+            double endAudioTime = 0;
+
+            //BPM・ジャケット・楽曲ファイルを読み込む
+            for (int headerIndex = 0; headerIndex < 2; headerIndex++)
+            {
+                using (var sr = new StringReader(lines[headerIndex]))
+                {
+                    string line;
+                    while ((line = sr.ReadLine()) != null)
+                    {
+                        if (line.StartsWith("t="))
+                        {
+                            currentTempo = double.Parse(line.Split(new[] { '=', '-' }).Last());
+                        }
+                        else if (line.StartsWith("jacket="))
+                        {
+                            jacketFile = Path.Combine(new System.IO.FileInfo(ChartFile).Directory.FullName, line.Substring("jacket=".Length));
+                        }
+                        else if (line.StartsWith("m="))
+                        {
+                            m_musicFile = line.Substring(2).Split(new[] { ';' });
+                            for (int i = 0; i < m_musicFile.Length; i++)
+                            {
+                                m_musicFile[i] = Path.Combine(new System.IO.FileInfo(ChartFile).Directory.FullName, m_musicFile[i]);
+                            }
+                        }
+                    }
+                }
+            }
+
+            var chartSpeed = PlaybackSpeed / 100;
+            double measureTimeSpan = (currentNumerator / currentDenominator) * 4 * (60f / currentTempo);
+
+            var regx = new Regex("^[0-2][0-2][0-2][0-2]");
+
+            //何小節で区切られているか確認
+            for (int measure = 1; measure <= Math.Min((EndMeasure+1), m_MaxMeasures); measure++)
+            {
+                var measureLines = lines[measure].Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                int divisionCount = measureLines.Count(l => regx.Match(l).Success);
+                measureTimeSpan = (currentNumerator / currentDenominator) * 4 * (60f / currentTempo) / divisionCount;
+
+                //区切りごとに時間をチェック
+                foreach (var divisionLines in measureLines)
+                {
+                    //BPM
+                    if (divisionLines.StartsWith("t="))
+                    {
+                        // split and get last once
+
+                        currentTempo = double.Parse(divisionLines.Split(new[] { '=', '-' }).Last());
+                        measureTimeSpan = (currentNumerator / currentDenominator) * 4 * (60f / currentTempo) / divisionCount;
+                    }
+                    //拍子
+                    else if (divisionLines.StartsWith("beat="))
+                    {
+                        currentNumerator = double.Parse(divisionLines.Split(new[] { '=' }).Last().Split(new[] { '/' })[0]);
+                        currentDenominator = double.Parse(divisionLines.Split(new[] { '=' }).Last().Split(new[] { '/' })[1]);
+                        measureTimeSpan = (currentNumerator / currentDenominator) * 4 * (60 / currentTempo) / divisionCount;
+                    }
+                    //搬入の直前の区切りを抜き出して時間を参照する
+                    else if (regx.Match(divisionLines).Success)
+                    {
+                        startAudioTime += (measure <= StartMeasure ? (measureTimeSpan) : 0);
+                        endAudioTime += (measure <= EndMeasure ? (measureTimeSpan) : 0);
+                    }
+                }
+            }
+            //tempo=正規化｡{8|4|2|1.8|など}は､0.5~2の範囲に正規化
+            double temp = 1.0;
+            double rest = chartSpeed;
+            var tmps = new List<string>();
+            tmps.Add("atempo=1.0");
+            while(temp != chartSpeed)
+            {
+                if (rest > 2.0)
+                {
+                    tmps.Add("atempo=2.0");
+                    rest /= 2.0;
+                    temp *= 2.0;
+                }
+                else if (rest < 0.5)
+                {
+                    tmps.Add("atempo=0.5");
+                    rest /= 0.5;
+                    temp *= 0.5;
+                }
+                else
+                {
+                    tmps.Add("atempo=" + rest.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    temp *= rest;
+                }
+            }
+            string atempo = string.Join(",", tmps.ToArray());
+
+            var outFolder = Path.Combine(OutFolder, new System.IO.FileInfo(ChartFile).Directory.Name + "-" + StartMeasure.ToString() + "to" + EndMeasure.ToString() + "-"+ chartSpeed.ToString()+"xSpeed");
+            System.IO.Directory.CreateDirectory(outFolder);
+
+            for (int i = 0; i < m_musicFile.Length; i++)
+            {
+                var audioExtractArg = string.Format("-y -i {0} -ss {1} -to {2} -acodec copy {3}", QuoteArgument(m_musicFile[i]), startAudioTime.ToString(System.Globalization.CultureInfo.InvariantCulture), endAudioTime.ToString(System.Globalization.CultureInfo.InvariantCulture), QuoteArgument("temp" + Path.GetExtension(m_musicFile[i])));
+                Process.Start("ffmpeg", audioExtractArg).WaitForExit();
+                Logger(audioExtractArg);
+                var changeSpeedArg = string.Format("-y -i {0} -filter:a {1} -vn {2}", QuoteArgument("temp" + Path.GetExtension(m_musicFile[i])), QuoteArgument(atempo), QuoteArgument(Path.Combine(outFolder, Path.GetFileName(m_musicFile[i]))));
+                Process.Start("ffmpeg", changeSpeedArg).WaitForExit();
+                Logger(changeSpeedArg);
+            }
+
+            var sw = new StreamWriter(Path.Combine(outFolder, Path.GetFileName(ChartFile))               ,false,new UTF8Encoding(true,true));
+
+            //ファイル出力していく
+            //一番最初の小節を処理
+            using (var sr = new StringReader(lines[0]))
+            {
+                string divisionLines;
+                while ((divisionLines = sr.ReadLine()) != null)
+                {
+                    //BPMはdouble or int
+                    if (divisionLines.StartsWith("t="))
+                    {
+                        double tmpTempo = double.Parse(divisionLines.Split(new[] { '=', '-' }).Last());
+                        sw.WriteLine("t=" + (tmpTempo * chartSpeed).ToString());
+                    }
+                    else if (divisionLines.StartsWith("title="))
+                    {
+                        sw.WriteLine("title=" + ChartTitle);
+                    }
+                    else if (divisionLines.StartsWith("information="))
+                    {
+                        //何もしない
+                    }
+                    else
+                    {
+                        sw.WriteLine(divisionLines);
+                    }
+                }
+                sw.WriteLine("information="+"Measures: "+StartMeasure+" to "+ EndMeasure + " || Speed: "+PlaybackSpeed+"%");
+            }
+
+            for (int measure = 0; measure <= EndMeasure; measure++)
+            {
+                //練習の最初の4分小節に区切り記号挿入
+                if (measure >= StartMeasure + 1)
+                {
+                    sw.WriteLine("--");
+                }
+
+                //最初の小節の直後に練習開始の4/4小節の情報を入力する
+                if (measure == StartMeasure + 1)
+                {
+                    sw.WriteLine("t=" + (currentTempo * chartSpeed).ToString());
+                    sw.WriteLine("beat=" + string.Format("{0}/{1}", currentNumerator.ToString(), currentDenominator.ToString()));
+                }
+                using (var sr = new StringReader(lines[measure]))
+                {
+                    string divisionLines;
+                    while ((divisionLines = sr.ReadLine()) != null)
+                    {
+                        if (divisionLines.StartsWith("beat="))
+                        {
+                            currentNumerator = double.Parse(divisionLines.Split(new[] { '=' }).Last().Split(new[] { '/' })[0]);
+                            currentDenominator = double.Parse(divisionLines.Split(new[] { '=' }).Last().Split(new[] { '/' })[1]);
+                        }
+                        else if (divisionLines.StartsWith("t="))
+                        {
+                            currentTempo = double.Parse(divisionLines.Split(new[] { '=', '-' }).Last());
+                        }
+                        else if (divisionLines.StartsWith("o="))
+                        {
+                            var off = int.Parse(divisionLines.Split(new[] { '=' }).Last()) / chartSpeed;
+                            sw.WriteLine("o=" + ((int)Math.Round(off)).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                        }
+
+
+                        if (measure >= StartMeasure + 1)
+                        {
+                            if (divisionLines.StartsWith("t="))
+                            {
+                                double tmpTempo = double.Parse(divisionLines.Split(new[] { '=', '-' }).Last());
+                                sw.WriteLine("t=" + (tmpTempo * chartSpeed).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                            }
+                            else
+                            {
+                                sw.WriteLine(divisionLines);
+                            }
+                        }
+                    }
+                }
+            }
+            sw.WriteLine("--");
+            if ((EndMeasure >= m_MaxMeasures) && lines.Last().StartsWith("#def"))
+            {
+                sw.WriteLine(lines.Last());
+            }
+            sw.Flush();
+            sw.Close();
+
+            try
+            {
+                File.Copy(jacketFile, Path.Combine(outFolder, Path.GetFileName(jacketFile)));
+            }
+            catch
+            {
+                //何もしない
+            }
+        }
+
+        //保存ディレクトリ
+        private void SetOutFolder(object sender, RoutedEventArgs e)
+        {
+            var dialog = new System.Windows.Forms.FolderBrowserDialog();
+            dialog.ShowDialog();
+            OutFolder = dialog.SelectedPath;
+            outputFolderTextbox.Text = OutFolder;
+        }
+
+        private static string QuoteArgument(string value)
+        {
+            var sb = new StringBuilder("\"");
+            int backslashes = 0;
+            foreach (char c in value)
+            {
+                if (c == '\\')
+                {
+                    backslashes++;
+                    continue;
+                }
+                sb.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
+                backslashes = 0;
+                sb.Append(c);
+            }
+            sb.Append('\\', backslashes * 2);
+            sb.Append('"');
+            return sb.ToString();
+        }
+
+        //デバッグ用
+        public void Logger(string lines)
+        {
+            var c = string.Format("[{0}] {1}", DateTime.UtcNow, lines);
+            var sw = new StreamWriter("log.txt", true);
+            sw.WriteLine(c);
+            sw.Close();
+        }
+    }
+
+}
