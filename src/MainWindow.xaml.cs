@@ -120,7 +120,7 @@ namespace KSM_Practice_Chart_Maker
                 //小節数確認
                 try
                 {
-                    m_MaxMeasures = (lines.Split(new[] { System.Environment.NewLine+"--"+ System.Environment.NewLine }, StringSplitOptions.None).Length - 1);
+                    m_MaxMeasures = (lines.Split(new[] { System.Environment.NewLine+"--"+ System.Environment.NewLine }, StringSplitOptions.None).Length - 2);
 
                     using (var sr = new StringReader(lines))
                     {
@@ -174,7 +174,7 @@ namespace KSM_Practice_Chart_Maker
                     {
                         if (line.StartsWith("t="))
                         {
-                            currentTempo = double.Parse(line.Split(new[] { '=', '-' }).Last());
+                            currentTempo = double.Parse(line.Split(new[] { '=', '-' }).Last(), System.Globalization.CultureInfo.InvariantCulture);
                         }
                         else if (line.StartsWith("jacket="))
                         {
@@ -212,14 +212,14 @@ namespace KSM_Practice_Chart_Maker
                     {
                         // split and get last once
 
-                        currentTempo = double.Parse(divisionLines.Split(new[] { '=', '-' }).Last());
+                        currentTempo = double.Parse(divisionLines.Split(new[] { '=', '-' }).Last(), System.Globalization.CultureInfo.InvariantCulture);
                         measureTimeSpan = (currentNumerator / currentDenominator) * 4 * (60f / currentTempo) / divisionCount;
                     }
                     //拍子
                     else if (divisionLines.StartsWith("beat="))
                     {
-                        currentNumerator = double.Parse(divisionLines.Split(new[] { '=' }).Last().Split(new[] { '/' })[0]);
-                        currentDenominator = double.Parse(divisionLines.Split(new[] { '=' }).Last().Split(new[] { '/' })[1]);
+                        currentNumerator = double.Parse(divisionLines.Split(new[] { '=' }).Last().Split(new[] { '/' })[0], System.Globalization.CultureInfo.InvariantCulture);
+                        currentDenominator = double.Parse(divisionLines.Split(new[] { '=' }).Last().Split(new[] { '/' })[1], System.Globalization.CultureInfo.InvariantCulture);
                         measureTimeSpan = (currentNumerator / currentDenominator) * 4 * (60 / currentTempo) / divisionCount;
                     }
                     //搬入の直前の区切りを抜き出して時間を参照する
@@ -282,14 +282,14 @@ namespace KSM_Practice_Chart_Maker
                     //BPMはdouble or int
                     if (divisionLines.StartsWith("t="))
                     {
-                        double tmpTempo = double.Parse(divisionLines.Split(new[] { '=', '-' }).Last());
-                        sw.WriteLine("t=" + (tmpTempo * chartSpeed).ToString());
+                        double tmpTempo = double.Parse(divisionLines.Split(new[] { '=', '-' }).Last(), System.Globalization.CultureInfo.InvariantCulture);
+                        sw.WriteLine("t=" + (tmpTempo * chartSpeed).ToString(System.Globalization.CultureInfo.InvariantCulture));
                     }
                     else if (divisionLines.StartsWith("title="))
                     {
                         sw.WriteLine("title=" + ChartTitle);
                     }
-                    else if (divisionLines.StartsWith("information="))
+                    else if (divisionLines.StartsWith("information=") || divisionLines.StartsWith("o="))
                     {
                         //何もしない
                     }
@@ -312,8 +312,8 @@ namespace KSM_Practice_Chart_Maker
                 //最初の小節の直後に練習開始の4/4小節の情報を入力する
                 if (measure == StartMeasure + 1)
                 {
-                    sw.WriteLine("t=" + (currentTempo * chartSpeed).ToString());
-                    sw.WriteLine("beat=" + string.Format("{0}/{1}", currentNumerator.ToString(), currentDenominator.ToString()));
+                    sw.WriteLine("t=" + (currentTempo * chartSpeed).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    sw.WriteLine("beat=" + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}/{1}", currentNumerator, currentDenominator));
                 }
                 using (var sr = new StringReader(lines[measure]))
                 {
@@ -322,12 +322,12 @@ namespace KSM_Practice_Chart_Maker
                     {
                         if (divisionLines.StartsWith("beat="))
                         {
-                            currentNumerator = double.Parse(divisionLines.Split(new[] { '=' }).Last().Split(new[] { '/' })[0]);
-                            currentDenominator = double.Parse(divisionLines.Split(new[] { '=' }).Last().Split(new[] { '/' })[1]);
+                            currentNumerator = double.Parse(divisionLines.Split(new[] { '=' }).Last().Split(new[] { '/' })[0], System.Globalization.CultureInfo.InvariantCulture);
+                            currentDenominator = double.Parse(divisionLines.Split(new[] { '=' }).Last().Split(new[] { '/' })[1], System.Globalization.CultureInfo.InvariantCulture);
                         }
                         else if (divisionLines.StartsWith("t="))
                         {
-                            currentTempo = double.Parse(divisionLines.Split(new[] { '=', '-' }).Last());
+                            currentTempo = double.Parse(divisionLines.Split(new[] { '=', '-' }).Last(), System.Globalization.CultureInfo.InvariantCulture);
                         }
                         else if (divisionLines.StartsWith("o="))
                         {
@@ -340,7 +340,7 @@ namespace KSM_Practice_Chart_Maker
                         {
                             if (divisionLines.StartsWith("t="))
                             {
-                                double tmpTempo = double.Parse(divisionLines.Split(new[] { '=', '-' }).Last());
+                                double tmpTempo = double.Parse(divisionLines.Split(new[] { '=', '-' }).Last(), System.Globalization.CultureInfo.InvariantCulture);
                                 sw.WriteLine("t=" + (tmpTempo * chartSpeed).ToString(System.Globalization.CultureInfo.InvariantCulture));
                             }
                             else
