@@ -115,14 +115,14 @@ namespace KSM_Practice_Chart_Maker
                 ChartFile = dialog.FileName;
                 chartFileTextbox.Text = ChartFile;
 
-                var lines = File.ReadAllText(ChartFile);
+                var chartText = File.ReadAllText(ChartFile);
 
                 //小節数確認
                 try
                 {
-                    m_MaxMeasures = (lines.Split(new[] { System.Environment.NewLine+"--"+ System.Environment.NewLine }, StringSplitOptions.None).Length - 2);
+                    m_MaxMeasures = (chartText.Split(new[] { System.Environment.NewLine+"--"+ System.Environment.NewLine }, StringSplitOptions.None).Length - 2);
 
-                    using (var sr = new StringReader(lines))
+                    using (var sr = new StringReader(chartText))
                     {
                         string line;
                         while ((line = sr.ReadLine()) != null)
@@ -156,7 +156,7 @@ namespace KSM_Practice_Chart_Maker
         //保存
         private void ExportChart(object sender, RoutedEventArgs e)
         {
-            var lines = File.ReadAllText(ChartFile).Split(new[] { System.Environment.NewLine + "--" + System.Environment.NewLine }, StringSplitOptions.None);
+            var measures = File.ReadAllText(ChartFile).Split(new[] { System.Environment.NewLine + "--" + System.Environment.NewLine }, StringSplitOptions.None);
             double currentTempo = 120; //BPM
             double currentNumerator = 4;
             double currentDenominator = 4;
@@ -167,7 +167,7 @@ namespace KSM_Practice_Chart_Maker
             //BPM・ジャケット・楽曲ファイルを読み込む
             for (int headerIndex = 0; headerIndex < 2; headerIndex++)
             {
-                using (var sr = new StringReader(lines[headerIndex]))
+                using (var sr = new StringReader(measures[headerIndex]))
                 {
                     string line;
                     while ((line = sr.ReadLine()) != null)
@@ -195,35 +195,35 @@ namespace KSM_Practice_Chart_Maker
             var chartSpeed = PlaybackSpeed / 100;
             double measureTimeSpan = (currentNumerator / currentDenominator) * 4 * (60f / currentTempo);
 
-            var regx = new Regex("^[0-2][0-2][0-2][0-2]");
+            var noteLineRegex = new Regex("^[0-2][0-2][0-2][0-2]");
 
             //何小節で区切られているか確認
             for (int measure = 1; measure <= Math.Min((EndMeasure+1), m_MaxMeasures); measure++)
             {
-                var measureLines = lines[measure].Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
-                int divisionCount = measureLines.Count(l => regx.Match(l).Success);
+                var measureLines = measures[measure].Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                int divisionCount = measureLines.Count(l => noteLineRegex.Match(l).Success);
                 measureTimeSpan = (currentNumerator / currentDenominator) * 4 * (60f / currentTempo) / divisionCount;
 
                 //区切りごとに時間をチェック
-                foreach (var divisionLines in measureLines)
+                foreach (var divisionLine in measureLines)
                 {
                     //BPM
-                    if (divisionLines.StartsWith("t="))
+                    if (divisionLine.StartsWith("t="))
                     {
                         // split and get last once
 
-                        currentTempo = double.Parse(divisionLines.Split(new[] { '=', '-' }).Last(), System.Globalization.CultureInfo.InvariantCulture);
+                        currentTempo = double.Parse(divisionLine.Split(new[] { '=', '-' }).Last(), System.Globalization.CultureInfo.InvariantCulture);
                         measureTimeSpan = (currentNumerator / currentDenominator) * 4 * (60f / currentTempo) / divisionCount;
                     }
                     //拍子
-                    else if (divisionLines.StartsWith("beat="))
+                    else if (divisionLine.StartsWith("beat="))
                     {
-                        currentNumerator = double.Parse(divisionLines.Split(new[] { '=' }).Last().Split(new[] { '/' })[0], System.Globalization.CultureInfo.InvariantCulture);
-                        currentDenominator = double.Parse(divisionLines.Split(new[] { '=' }).Last().Split(new[] { '/' })[1], System.Globalization.CultureInfo.InvariantCulture);
+                        currentNumerator = double.Parse(divisionLine.Split(new[] { '=' }).Last().Split(new[] { '/' })[0], System.Globalization.CultureInfo.InvariantCulture);
+                        currentDenominator = double.Parse(divisionLine.Split(new[] { '=' }).Last().Split(new[] { '/' })[1], System.Globalization.CultureInfo.InvariantCulture);
                         measureTimeSpan = (currentNumerator / currentDenominator) * 4 * (60 / currentTempo) / divisionCount;
                     }
                     //搬入の直前の区切りを抜き出して時間を参照する
-                    else if (regx.Match(divisionLines).Success)
+                    else if (noteLineRegex.Match(divisionLine).Success)
                     {
                         startAudioTime += (measure <= StartMeasure ? (measureTimeSpan) : 0);
                         endAudioTime += (measure <= EndMeasure ? (measureTimeSpan) : 0);
@@ -231,31 +231,31 @@ namespace KSM_Practice_Chart_Maker
                 }
             }
             //tempo=正規化｡{8|4|2|1.8|など}は､0.5~2の範囲に正規化
-            double temp = 1.0;
-            double rest = chartSpeed;
-            var tmps = new List<string>();
-            tmps.Add("atempo=1.0");
-            while(temp != chartSpeed)
+            double appliedSpeed = 1.0;
+            double remainingSpeed = chartSpeed;
+            var atempoFilters = new List<string>();
+            atempoFilters.Add("atempo=1.0");
+            while(appliedSpeed != chartSpeed)
             {
-                if (rest > 2.0)
+                if (remainingSpeed > 2.0)
                 {
-                    tmps.Add("atempo=2.0");
-                    rest /= 2.0;
-                    temp *= 2.0;
+                    atempoFilters.Add("atempo=2.0");
+                    remainingSpeed /= 2.0;
+                    appliedSpeed *= 2.0;
                 }
-                else if (rest < 0.5)
+                else if (remainingSpeed < 0.5)
                 {
-                    tmps.Add("atempo=0.5");
-                    rest /= 0.5;
-                    temp *= 0.5;
+                    atempoFilters.Add("atempo=0.5");
+                    remainingSpeed /= 0.5;
+                    appliedSpeed *= 0.5;
                 }
                 else
                 {
-                    tmps.Add("atempo=" + rest.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                    temp *= rest;
+                    atempoFilters.Add("atempo=" + remainingSpeed.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    appliedSpeed *= remainingSpeed;
                 }
             }
-            string atempo = string.Join(",", tmps.ToArray());
+            string atempo = string.Join(",", atempoFilters.ToArray());
 
             var outFolder = Path.Combine(OutFolder, new System.IO.FileInfo(ChartFile).Directory.Name + "-" + StartMeasure.ToString() + "to" + EndMeasure.ToString() + "-"+ chartSpeed.ToString()+"xSpeed");
             System.IO.Directory.CreateDirectory(outFolder);
@@ -274,28 +274,28 @@ namespace KSM_Practice_Chart_Maker
 
             //ファイル出力していく
             //一番最初の小節を処理
-            using (var sr = new StringReader(lines[0]))
+            using (var sr = new StringReader(measures[0]))
             {
-                string divisionLines;
-                while ((divisionLines = sr.ReadLine()) != null)
+                string divisionLine;
+                while ((divisionLine = sr.ReadLine()) != null)
                 {
                     //BPMはdouble or int
-                    if (divisionLines.StartsWith("t="))
+                    if (divisionLine.StartsWith("t="))
                     {
-                        double tmpTempo = double.Parse(divisionLines.Split(new[] { '=', '-' }).Last(), System.Globalization.CultureInfo.InvariantCulture);
+                        double tmpTempo = double.Parse(divisionLine.Split(new[] { '=', '-' }).Last(), System.Globalization.CultureInfo.InvariantCulture);
                         sw.WriteLine("t=" + (tmpTempo * chartSpeed).ToString(System.Globalization.CultureInfo.InvariantCulture));
                     }
-                    else if (divisionLines.StartsWith("title="))
+                    else if (divisionLine.StartsWith("title="))
                     {
                         sw.WriteLine("title=" + ChartTitle);
                     }
-                    else if (divisionLines.StartsWith("information=") || divisionLines.StartsWith("o="))
+                    else if (divisionLine.StartsWith("information=") || divisionLine.StartsWith("o="))
                     {
                         //何もしない
                     }
                     else
                     {
-                        sw.WriteLine(divisionLines);
+                        sw.WriteLine(divisionLine);
                     }
                 }
                 sw.WriteLine("information="+"Measures: "+StartMeasure+" to "+ EndMeasure + " || Speed: "+PlaybackSpeed+"%");
@@ -315,46 +315,46 @@ namespace KSM_Practice_Chart_Maker
                     sw.WriteLine("t=" + (currentTempo * chartSpeed).ToString(System.Globalization.CultureInfo.InvariantCulture));
                     sw.WriteLine("beat=" + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}/{1}", currentNumerator, currentDenominator));
                 }
-                using (var sr = new StringReader(lines[measure]))
+                using (var sr = new StringReader(measures[measure]))
                 {
-                    string divisionLines;
-                    while ((divisionLines = sr.ReadLine()) != null)
+                    string divisionLine;
+                    while ((divisionLine = sr.ReadLine()) != null)
                     {
-                        if (divisionLines.StartsWith("beat="))
+                        if (divisionLine.StartsWith("beat="))
                         {
-                            currentNumerator = double.Parse(divisionLines.Split(new[] { '=' }).Last().Split(new[] { '/' })[0], System.Globalization.CultureInfo.InvariantCulture);
-                            currentDenominator = double.Parse(divisionLines.Split(new[] { '=' }).Last().Split(new[] { '/' })[1], System.Globalization.CultureInfo.InvariantCulture);
+                            currentNumerator = double.Parse(divisionLine.Split(new[] { '=' }).Last().Split(new[] { '/' })[0], System.Globalization.CultureInfo.InvariantCulture);
+                            currentDenominator = double.Parse(divisionLine.Split(new[] { '=' }).Last().Split(new[] { '/' })[1], System.Globalization.CultureInfo.InvariantCulture);
                         }
-                        else if (divisionLines.StartsWith("t="))
+                        else if (divisionLine.StartsWith("t="))
                         {
-                            currentTempo = double.Parse(divisionLines.Split(new[] { '=', '-' }).Last(), System.Globalization.CultureInfo.InvariantCulture);
+                            currentTempo = double.Parse(divisionLine.Split(new[] { '=', '-' }).Last(), System.Globalization.CultureInfo.InvariantCulture);
                         }
-                        else if (divisionLines.StartsWith("o="))
+                        else if (divisionLine.StartsWith("o="))
                         {
-                            var off = int.Parse(divisionLines.Split(new[] { '=' }).Last()) / chartSpeed;
+                            var off = int.Parse(divisionLine.Split(new[] { '=' }).Last()) / chartSpeed;
                             sw.WriteLine("o=" + ((int)Math.Round(off)).ToString(System.Globalization.CultureInfo.InvariantCulture));
                         }
 
 
                         if (measure >= StartMeasure + 1)
                         {
-                            if (divisionLines.StartsWith("t="))
+                            if (divisionLine.StartsWith("t="))
                             {
-                                double tmpTempo = double.Parse(divisionLines.Split(new[] { '=', '-' }).Last(), System.Globalization.CultureInfo.InvariantCulture);
+                                double tmpTempo = double.Parse(divisionLine.Split(new[] { '=', '-' }).Last(), System.Globalization.CultureInfo.InvariantCulture);
                                 sw.WriteLine("t=" + (tmpTempo * chartSpeed).ToString(System.Globalization.CultureInfo.InvariantCulture));
                             }
                             else
                             {
-                                sw.WriteLine(divisionLines);
+                                sw.WriteLine(divisionLine);
                             }
                         }
                     }
                 }
             }
             sw.WriteLine("--");
-            if ((EndMeasure >= m_MaxMeasures) && lines.Last().StartsWith("#def"))
+            if ((EndMeasure >= m_MaxMeasures) && measures.Last().StartsWith("#def"))
             {
-                sw.WriteLine(lines.Last());
+                sw.WriteLine(measures.Last());
             }
             sw.Flush();
             sw.Close();
