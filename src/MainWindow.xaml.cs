@@ -96,7 +96,7 @@ namespace KSM_Practice_Chart_Maker
         string m_chartFile = "";
         string m_chartTitle = "";
         string m_outFolder = "";
-        string[] m_musicFile;
+        string[] m_musicFiles;
 
         public MainWindow()
         {
@@ -182,10 +182,10 @@ namespace KSM_Practice_Chart_Maker
                         }
                         else if (line.StartsWith("m="))
                         {
-                            m_musicFile = line.Substring(2).Split(new[] { ';' });
-                            for (int i = 0; i < m_musicFile.Length; i++)
+                            m_musicFiles = line.Substring(2).Split(new[] { ';' });
+                            for (int i = 0; i < m_musicFiles.Length; i++)
                             {
-                                m_musicFile[i] = Path.Combine(new System.IO.FileInfo(ChartFile).Directory.FullName, m_musicFile[i]);
+                                m_musicFiles[i] = Path.Combine(new System.IO.FileInfo(ChartFile).Directory.FullName, m_musicFiles[i]);
                             }
                         }
                     }
@@ -210,8 +210,6 @@ namespace KSM_Practice_Chart_Maker
                     //BPM
                     if (divisionLine.StartsWith("t="))
                     {
-                        // split and get last once
-
                         currentTempo = double.Parse(divisionLine.Split(new[] { '=', '-' }).Last(), System.Globalization.CultureInfo.InvariantCulture);
                         measureTimeSpan = (currentNumerator / currentDenominator) * 4 * (60f / currentTempo) / divisionCount;
                     }
@@ -255,17 +253,17 @@ namespace KSM_Practice_Chart_Maker
                     appliedSpeed *= remainingSpeed;
                 }
             }
-            string atempo = string.Join(",", atempoFilters.ToArray());
+            string atempo = string.Join(",", atempoFilters);
 
             var outFolder = Path.Combine(OutFolder, new System.IO.FileInfo(ChartFile).Directory.Name + "-" + StartMeasure.ToString() + "to" + EndMeasure.ToString() + "-"+ chartSpeed.ToString()+"xSpeed");
             System.IO.Directory.CreateDirectory(outFolder);
 
-            for (int i = 0; i < m_musicFile.Length; i++)
+            for (int i = 0; i < m_musicFiles.Length; i++)
             {
-                var audioExtractArg = string.Format("-y -i {0} -ss {1} -to {2} -acodec copy {3}", QuoteArgument(m_musicFile[i]), startAudioTime.ToString(System.Globalization.CultureInfo.InvariantCulture), endAudioTime.ToString(System.Globalization.CultureInfo.InvariantCulture), QuoteArgument("temp" + Path.GetExtension(m_musicFile[i])));
+                var audioExtractArg = string.Format("-y -i {0} -ss {1} -to {2} -acodec copy {3}", QuoteArgument(m_musicFiles[i]), startAudioTime.ToString(System.Globalization.CultureInfo.InvariantCulture), endAudioTime.ToString(System.Globalization.CultureInfo.InvariantCulture), QuoteArgument("temp" + Path.GetExtension(m_musicFiles[i])));
                 Process.Start("ffmpeg", audioExtractArg).WaitForExit();
                 Logger(audioExtractArg);
-                var changeSpeedArg = string.Format("-y -i {0} -filter:a {1} -vn {2}", QuoteArgument("temp" + Path.GetExtension(m_musicFile[i])), QuoteArgument(atempo), QuoteArgument(Path.Combine(outFolder, Path.GetFileName(m_musicFile[i]))));
+                var changeSpeedArg = string.Format("-y -i {0} -filter:a {1} -vn {2}", QuoteArgument("temp" + Path.GetExtension(m_musicFiles[i])), QuoteArgument(atempo), QuoteArgument(Path.Combine(outFolder, Path.GetFileName(m_musicFiles[i]))));
                 Process.Start("ffmpeg", changeSpeedArg).WaitForExit();
                 Logger(changeSpeedArg);
             }
@@ -399,11 +397,10 @@ namespace KSM_Practice_Chart_Maker
         }
 
         //デバッグ用
-        public void Logger(string lines)
+        public void Logger(string message)
         {
-            var c = string.Format("[{0}] {1}", DateTime.UtcNow, lines);
             var sw = new StreamWriter("log.txt", true);
-            sw.WriteLine(c);
+            sw.WriteLine(string.Format("[{0}] {1}", DateTime.UtcNow, message));
             sw.Close();
         }
     }
